@@ -81,7 +81,7 @@ var go=new Button{Text="BOOT-STICK ERSTELLEN",Dock=DockStyle.Fill,Height=38,Back
 image.BackColor=Color.FromArgb(15,31,57);image.ForeColor=Color.FromArgb(220,245,255);image.BorderStyle=BorderStyle.FixedSingle;
 label.BackColor=image.BackColor;label.ForeColor=image.ForeColor;label.BorderStyle=BorderStyle.FixedSingle;
 disks.BackColor=image.BackColor;disks.ForeColor=image.ForeColor;mode.BackColor=image.BackColor;mode.ForeColor=image.ForeColor;scheme.BackColor=image.BackColor;scheme.ForeColor=image.ForeColor;
-t.Controls.Add(log,0,9);t.SetColumnSpan(log,3);t.RowStyles.Add(new RowStyle(SizeType.Percent,100));
+log.Dock=DockStyle.Fill;t.Controls.Add(log,0,9);t.SetColumnSpan(log,3);while(t.RowStyles.Count<9)t.RowStyles.Add(new RowStyle());t.RowStyles.Add(new RowStyle(SizeType.Percent,100));
 Controls.Add(t);
 timer.Tick+=(s,e)=>Poll();
 // Phase counts 0 to 89 and then wraps. Each tick of about 35 ms repaints the header.
@@ -184,7 +184,7 @@ static void Windows(Job j){
   string wim=Path.Combine(src,"sources","install.wim");
   // FAT32 cannot hold a file of 4 GiB (4294967296 bytes) or more. An install.wim that large is
   // left out of the copy and split in the next step.
-  Cmd(j,"robocopy.exe","\""+src+"\" \""+dst+"\" /E /R:1 /W:1"+(File.Exists(wim)&&new FileInfo(wim).Length>4294967296L?" /XF install.wim":""));
+  Cmd(j,"robocopy.exe","\""+src+"\\\" \""+dst+"\\\" /E /R:1 /W:1"+(File.Exists(wim)&&new FileInfo(wim).Length>4294967296L?" /XF install.wim":""));
   // Splits the image into install.swm parts of at most 3800 MB, each under the FAT32 limit. A 5 GB
   // wim gives two parts.
   if(File.Exists(wim)&&new FileInfo(wim).Length>4294967296L)Cmd(j,"dism.exe","/Split-Image /ImageFile:\""+wim+"\" /SWMFile:\""+Path.Combine(dst,"sources","install.swm")+"\" /FileSize:3800");
