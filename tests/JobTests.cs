@@ -74,6 +74,8 @@ public class JobTests : IDisposable {
 			Pump(() => Field<int>(hero, "Phase") > 3, 10);
 			Assert.True(Field<int>(hero, "Phase") > 3);
 			Assert.Equal(2, Field<ComboBox>(f, "disks").Items.Count);
+			var log = Field<TextBox>(f, "log");
+			Assert.True(log.Width > 600 && log.Height > 150, log.Size.ToString());
 		}
 	}
 
