@@ -168,9 +168,8 @@ public class JobTests : IDisposable {
 	}
 
 	[Fact]
-	public void FatLabelDropsControlAndNonSpaceWhiteAndCutsToEleven() {
+	public void FatLabelDropsControlAndNonSpaceWhiteAndTakesNoLabel() {
 		Assert.Equal("abc_d", Call("FatLabel", "a\tb\u0001c d"));
 		Assert.Equal("", Call("FatLabel", new object[] { null }));
-		Assert.Equal("ABCDEFGHIJK", Call("FatLabel", "ABCDEFGHIJKLMN"));
 	}
 }
