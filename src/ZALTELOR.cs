@@ -38,10 +38,11 @@ internal class GlowHeader:Panel{
 			int y=16+(k*19%92);
 			e.Graphics.FillEllipse(dot,x,y,4,4);
 		}
-		TextRenderer.DrawText(e.Graphics,"◈  ZALTELOR",new Font("Segoe UI",25f,FontStyle.Bold),new Point(25,16),Color.FromArgb(241,252,255),TextFormatFlags.NoPadding);
-		TextRenderer.DrawText(e.Graphics,"BOOTABLE MEDIA STUDIO",new Font("Segoe UI",10f,FontStyle.Bold),new Point(31,62),Color.FromArgb(111,225,255),TextFormatFlags.NoPadding);
-		TextRenderer.DrawText(e.Graphics,"LOCAL  /  TRANSPARENT  /  SECURE",new Font("Segoe UI",8.5f),new Point(31,87),Color.FromArgb(164,193,220),TextFormatFlags.NoPadding);
-		TextRenderer.DrawText(e.Graphics,"●  ENGINE READY",new Font("Segoe UI",9f,FontStyle.Bold),new Point(Math.Max(410,Width-178),51),Color.FromArgb(71,235,255),TextFormatFlags.NoPadding);
+		using(Font title=new Font("Segoe UI",25f,FontStyle.Bold),sub=new Font("Segoe UI",10f,FontStyle.Bold),tag=new Font("Segoe UI",8.5f),ready=new Font("Segoe UI",9f,FontStyle.Bold)){
+		TextRenderer.DrawText(e.Graphics,"◈  ZALTELOR",title,new Point(25,16),Color.FromArgb(241,252,255),TextFormatFlags.NoPadding);
+		TextRenderer.DrawText(e.Graphics,"BOOTABLE MEDIA STUDIO",sub,new Point(31,62),Color.FromArgb(111,225,255),TextFormatFlags.NoPadding);
+		TextRenderer.DrawText(e.Graphics,"LOCAL  /  TRANSPARENT  /  SECURE",tag,new Point(31,87),Color.FromArgb(164,193,220),TextFormatFlags.NoPadding);
+		TextRenderer.DrawText(e.Graphics,"●  ENGINE READY",ready,new Point(Math.Max(410,Width-178),51),Color.FromArgb(71,235,255),TextFormatFlags.NoPadding);}
 	}
 }
 internal class ZALTELOR:Form{
@@ -125,10 +126,11 @@ void StartJob(){
  catch{status.Text="Administratorfreigabe abgebrochen.";}
 }
 /// <summary>
-/// Each tick reloads the whole log and scrolls to the end. Errors such as the worker still writing
-/// the file are ignored and retried on the next tick.
+/// Each tick reloads the whole log, opened with write sharing so that the worker's appends go on,
+/// and scrolls to the end. Errors such as the worker still writing the done file are ignored and
+/// retried on the next tick.
 /// </summary>
-void Poll(){try{if(File.Exists(logFile)){log.Text=File.ReadAllText(logFile);log.SelectionStart=log.TextLength;log.ScrollToCaret();}if(File.Exists(doneFile)){timer.Stop();status.Text=File.ReadAllText(doneFile);MessageBox.Show(status.Text,"ZALTELOR");}}catch{}}
+void Poll(){try{if(File.Exists(logFile)){using(var s=new StreamReader(new FileStream(logFile,FileMode.Open,FileAccess.Read,FileShare.ReadWrite)))log.Text=s.ReadToEnd();log.SelectionStart=log.TextLength;log.ScrollToCaret();}if(File.Exists(doneFile)){timer.Stop();status.Text=File.ReadAllText(doneFile);MessageBox.Show(status.Text,"ZALTELOR");}}catch{}}
 static void StyleButton(Button b){
 b.BackColor=Color.FromArgb(13,63,118);
 b.ForeColor=Color.FromArgb(220,248,255);
@@ -176,9 +178,10 @@ static void Windows(Job j){
  // drive letter of the first volume of the mounted image.
  string iso=j.Image.Replace("'","''"),src=PS("Mount-DiskImage -ImagePath '"+iso+"' -PassThru | Get-Volume | select -First 1 -Expand DriveLetter")+":\\";
  try{
-  // The partition is created, formatted FAT32 and given a letter in one diskpart script, so the
-  // next query can find it.
-  Diskpart(j,"select disk "+j.Disk,"attributes disk clear readonly","clean",j.Scheme.StartsWith("GPT")?"convert gpt":"convert mbr","create partition primary","format fs=fat32 quick label="+FatLabel(j.Label),"assign");
+  // The partition is created, made active on MBR for BIOS boot, formatted FAT32 and given a letter
+  // in one diskpart script, so the next query can find it. diskpart formats no FAT32 volume over
+  // 32 GB, so on a larger disk the partition takes 32000 MB.
+  Diskpart(j,"select disk "+j.Disk,"attributes disk clear readonly","clean",j.Scheme.StartsWith("GPT")?"convert gpt":"convert mbr","create partition primary"+(long.Parse(PS("(Get-Disk -Number "+j.Disk+").Size"))>32000L<<20?" size=32000":""),j.Scheme.StartsWith("GPT")?"rem":"active","format fs=fat32 quick label="+FatLabel(j.Label),"assign");
   // The target root is the drive letter of the first volume on the freshly partitioned disk.
   string dst=PS("(Get-Partition -DiskNumber "+j.Disk+" | Get-Volume | select -First 1 -Expand DriveLetter)")+":\\";
   string wim=Path.Combine(src,"sources","install.wim");

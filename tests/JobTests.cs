@@ -82,6 +82,8 @@ public class JobTests : IDisposable {
 	[Fact]
 	public void Job2_PickFillsImageAndWindowsNameSwitchesMode() {
 		var iso = Image("Win11_WINDOWS_x64.iso", 10);
+		// Mono's file dialog remembers its last folder here; once that scratch folder is gone, Open does nothing.
+		File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "mwf_config"));
 		using (var f = Window()) {
 			var t = new Timer { Interval = 200 };
 			// The file dialog's name box has the focus: the name is typed there and Open pressed.
@@ -98,7 +100,7 @@ public class JobTests : IDisposable {
 	public void Job3_ScanListsOnlyPlainUsbSticksAndShowsAFailingScan() {
 		using (var f = Window()) {
 			var disks = Field<ComboBox>(f, "disks");
-			Assert.Equal(new object[] { "1|SanDisk Ultra|28.6", "2|Intenso Rainbow Line|14.5" }, disks.Items.Cast<object>());
+			Assert.Equal(new object[] { "1|SanDisk Ultra|57.3", "2|Intenso Rainbow Line|14.5" }, disks.Items.Cast<object>());
 			Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
 			Button(f, "↻  SCANNEN").PerformClick();
 			Assert.Empty(disks.Items);
@@ -134,6 +136,28 @@ public class JobTests : IDisposable {
 	}
 
 	[Fact]
+	public void Job4_PollLeavesTheLogOpenToTheWorkersAppends() {
+		using (var f = (Form)Activator.CreateInstance(Main, true)) {
+			var log = Path.Combine(dir, "job.log");
+			File.WriteAllText(log, "Geschrieben: 44%");
+			f.GetType().GetField("logFile", Any).SetValue(f, log);
+			Exception refused = null;
+			int polls = 0, appends = 0;
+			// The worker's append opens the log as File.AppendAllText does, while the window polls. Mono checks
+			// shares against the log's first open handle only, so a reader is held around each append.
+			var worker = new System.Threading.Thread(() => {
+				try { for (; polls < 1000; appends++) using (new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) using (new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.Read)) { } } catch (IOException e) { refused = e; }
+			});
+			worker.Start();
+			Pump(() => appends > 0, 10);
+			for (; polls < 1000 && refused == null; polls++) f.GetType().GetMethod("Poll", Any).Invoke(f, null);
+			worker.Join();
+			Assert.Null(refused);
+			Assert.Equal("Geschrieben: 44%", Field<TextBox>(f, "log").Text);
+		}
+	}
+
+	[Fact]
 	public void Job5_RawWritesTheImageByteForByteAndRefusesTheSystemDisk() {
 		var image = Image("debian.img", 9 << 20);
 		var r = Worker(image, 1, "Raw", "GPT (UEFI)", "ZALTELOR", false);
@@ -160,11 +184,16 @@ public class JobTests : IDisposable {
 		var r = Worker(iso, 1, "Windows", "MBR (Legacy)", "My Stick 2024", true);
 		Assert.Equal("Boot-Stick erfolgreich erstellt.", r.Done);
 		Assert.Contains("convert mbr", r.Log);
+		// A 64 GB stick gets a 32000 MB partition, as diskpart formats no larger FAT32; MBR marks it active for BIOS.
+		Assert.Contains("DISKPART> create partition primary size=32000", r.Log);
+		Assert.Contains("DISKPART> active", r.Log);
 		Assert.Equal(new[] { "E|1|My_Stick_20|" }, File.ReadAllLines("volumes.txt"));
 		Assert.Equal("setup", File.ReadAllText("E:\\/setup.exe"));
 		Assert.Equal("wim", File.ReadAllText("E:\\/sources/install.wim"));
 		Assert.Contains("BypassTPMCheck", File.ReadAllText("E:\\/autounattend.xml"));
 		Assert.False(Directory.Exists("D:\\"));
+		// A GPT stick under 32000 MB takes the whole disk and has no active partition.
+		Assert.Equal("Boot-Stick erfolgreich erstellt.", Worker(iso, 2, "Windows", "GPT (UEFI)", "ZALTELOR", false).Done);
 	}
 
 	[Fact]
