@@ -157,7 +157,7 @@ static void Cmd(Job j,string file,string args){Out(j,file+" "+args);var p=Proces
 /// boot nor system. The done file is written on both success and failure, which is what ends the UI
 /// polling.
 /// </summary>
-static void Worker(Job j){try{string real=PS("$d=Get-Disk -Number "+j.Disk+"; if($d.BusType -ne 'USB' -or $d.IsBoot -or $d.IsSystem){throw 'Ungültiger Zieldatenträger'}"); if(j.Mode=="Raw")Raw(j);else Windows(j);File.WriteAllText(j.Done,"Boot-Stick erfolgreich erstellt.");}catch(Exception e){Out(j,"FEHLER: "+e.Message);File.WriteAllText(j.Done,"Fehler: "+e.Message);}}
+static void Worker(Job j){try{PS("$d=Get-Disk -Number "+j.Disk+"; if($d.BusType -ne 'USB' -or $d.IsBoot -or $d.IsSystem){throw 'Ungültiger Zieldatenträger'}"); if(j.Mode=="Raw")Raw(j);else Windows(j);File.WriteAllText(j.Done,"Boot-Stick erfolgreich erstellt.");}catch(Exception e){Out(j,"FEHLER: "+e.Message);File.WriteAllText(j.Done,"Fehler: "+e.Message);}}
 static void Diskpart(Job j,params string[] lines){var f=Path.GetTempFileName();File.WriteAllLines(f,lines);Cmd(j,"diskpart.exe","/s \""+f+"\"");File.Delete(f);}
 /// <summary>
 /// Keeps printable characters and turns spaces into underscores, then cuts to the 11 characters a
