@@ -117,7 +117,7 @@ void StartJob(){
  // The text before the first '|' is the disk number produced by the Get-Disk query.
  if(MessageBox.Show("ALLE Daten auf Datenträger "+d.Split('|')[0]+" werden gelöscht. Fortfahren?","ZALTELOR",MessageBoxButtons.OKCancel,MessageBoxIcon.Warning)!=DialogResult.OK)return;
  // A fresh Guid keeps the log, job and done file paths of each run apart in the temp folder.
- var j=new Job{Image=Path.GetFullPath(image.Text),Disk=int.Parse(d.Split('|')[0]),Mode=mode.SelectedIndex==1?"Windows":"Raw",Scheme=((string)scheme.SelectedItem),Label=label.Text,Bypass=bypass.Checked,
+ var j=new Job{Image=Path.GetFullPath(image.Text),Disk=int.Parse(d.Split('|')[0]),Mode=mode.SelectedIndex==1?"Windows":"Raw",Scheme=(string)scheme.SelectedItem,Label=label.Text,Bypass=bypass.Checked,
  	Log=Path.Combine(Path.GetTempPath(),"zaltelor-"+Guid.NewGuid()+".log")};j.Done=j.Log+".done";
  Write(j.Log+".job",j);
  // The "runas" verb asks for elevation. If the prompt is declined, Process.Start throws and
